@@ -51,3 +51,16 @@ public record VerifyResult
     /// </summary>
     public int RelayDurationMs { get; set; } = 3000;
 }
+
+public record AppVersionInfo
+{
+    public string LatestVersion { get; set; } = "";
+    public string DownloadUrl { get; set; } = "";
+
+    /// <summary>
+    /// True when LatestVersion is a higher version number than current; a version that does not
+    /// parse means no update.
+    /// </summary>
+    public bool IsUpdateAvailable(string current) =>
+        Version.TryParse(LatestVersion, out var latest) && Version.TryParse(current, out var running) && latest > running;
+}
