@@ -45,7 +45,7 @@ namespace MitaRix.PdksGateway.Services
                     deviceCode = !string.IsNullOrWhiteSpace(deviceCode) ? deviceCode : _config.DeviceCode,
                     cardUid = cardUid,
                     enrollNumber = enrollNumber > 0 ? enrollNumber.ToString() : null,
-                    direction = direction == "Exit" ? 2 : 1,
+                    direction = direction == "Çıkış" ? 2 : 1,
                     eventTime = DateTime.UtcNow
                 };
 
