@@ -219,6 +219,23 @@ namespace MitaRix.PdksGateway.ViewModels
                 await Task.Delay(3000); // Short delay after application load
                 await CheckForUpdatesAsync(showFeedback: false);
             });
+
+            // Connect at start, then the periodic heartbeat and offline queue sync
+            if (Config.AutoConnectOnStartup) _ = ConnectToDeviceAsync();
+            _ = RepeatAsync(() => Config.HeartbeatIntervalSeconds, async () =>
+            {
+                if (IsDeviceConnected) await _cloudService.SendHeartbeatAsync(_deviceService.GetDeviceInfo());
+            });
+            _ = RepeatAsync(() => Config.SyncIntervalSeconds, SyncOfflineQueueAsync);
+        }
+
+        private static async Task RepeatAsync(Func<int> intervalSeconds, Func<Task> job)
+        {
+            while (true)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(intervalSeconds()));
+                await job();
+            }
         }
 
         public async Task CheckForUpdatesAsync(bool showFeedback)
