@@ -104,7 +104,7 @@ namespace zkemkeeper
         public bool GetFirmwareVersion(int dwMachineNumber, ref string strVersion)
         {
             if (!_connected) return false;
-            strVersion = "Ver 6.60 Stand-in";
+            strVersion = "Stand-in 1.0";
             return true;
         }
 
