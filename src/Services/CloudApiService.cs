@@ -1,6 +1,7 @@
 using MitaRix.PdksGateway.Models;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -119,10 +120,16 @@ namespace MitaRix.PdksGateway.Services
 
         /// <summary>
         /// Bilgisayar kapalıyken/internet gittiğinde cihaza kaydedilen Offline PASS loglarını sunucuya yollar.
+        /// Sunucunun kabul ettiği kayıtlar IsSynced ile işaretlenir.
         /// </summary>
         public async Task<int> SyncOfflineLogsAsync(List<PassLogItem> items)
         {
             if (items.Count == 0) return 0;
+
+            // Her cihazın kayıtları kendi cihaz koduyla ayrı gönderilir
+            var otherDevices = items.FindAll(i => i.DeviceCode != items[0].DeviceCode);
+            if (otherDevices.Count > 0)
+                return await SyncOfflineLogsAsync(items.FindAll(i => i.DeviceCode == items[0].DeviceCode)) + await SyncOfflineLogsAsync(otherDevices);
 
             try
             {
@@ -140,17 +147,15 @@ namespace MitaRix.PdksGateway.Services
                     });
                 }
 
-                var payload = new { deviceCode = _config.DeviceCode, logs = logs };
+                var payload = new { deviceCode = items[0].DeviceCode, logs = logs };
                 var response = await _http.PostAsJsonAsync(endpoint, payload);
 
                 if (response.IsSuccessStatusCode)
                 {
                     using var json = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync());
-                    if (json.RootElement.TryGetProperty("syncedCount", out var sc))
-                    {
-                        return sc.GetInt32();
-                    }
-                    return items.Count;
+                    int synced = json.RootElement.TryGetProperty("syncedCount", out var sc) ? sc.GetInt32() : items.Count;
+                    foreach (var item in items.Take(synced)) item.IsSynced = true;
+                    return synced;
                 }
                 return 0;
             }

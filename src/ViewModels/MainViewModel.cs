@@ -390,7 +390,7 @@ namespace MitaRix.PdksGateway.ViewModels
 
             if (synced > 0)
             {
-                var syncedIds = unsynced.ConvertAll(u => u.Id);
+                var syncedIds = unsynced.FindAll(u => u.IsSynced).ConvertAll(u => u.Id);
                 await _dbService.MarkLogsAsSyncedAsync(syncedIds);
                 ServerStatusText = $"{synced} kayıt buluta aktarıldı.";
             }

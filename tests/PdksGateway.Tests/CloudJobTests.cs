@@ -90,8 +90,20 @@ public class CloudJobTests : IClassFixture<CloudFixture>
         Assert.Equal(2, await new CloudApiService(Config()).SyncOfflineLogsAsync(unsynced));
         Assert.Contains(_cloud.Store.SyncedLogs, l => l.CardUid == "0A1B2C3D" && l.Direction == 2);
 
-        await db.MarkLogsAsSyncedAsync(unsynced.ConvertAll(u => u.Id));
+        await db.MarkLogsAsSyncedAsync(unsynced.FindAll(u => u.IsSynced).ConvertAll(u => u.Id));
         Assert.Empty(await db.GetUnsyncedLogsAsync());
+    }
+
+    [Fact]
+    public async Task SyncSendsEachPassUnderItsOwnDeviceAndFlagsOnlyTheAcceptedOnes()
+    {
+        var exit = new PassLogItem { DeviceCode = "TRN-02-OUT", CardUid = "55AA55AA", EventTime = DateTime.Now, Direction = "Çıkış" };
+        var entry = new PassLogItem { DeviceCode = "TRN-01-IN", CardUid = "55AA55AA", EventTime = DateTime.Now, Direction = "Giriş" };
+
+        // Only the entry device's key is configured: the exit device's pass is refused and stays queued
+        Assert.Equal(1, await new CloudApiService(Config()).SyncOfflineLogsAsync(new List<PassLogItem> { exit, entry }));
+        Assert.Equal((false, true), (exit.IsSynced, entry.IsSynced));
+        Assert.DoesNotContain(_cloud.Store.SyncedLogs, l => l.CardUid == "55AA55AA" && l.Direction == 2);
     }
 
     [Fact]
