@@ -400,18 +400,23 @@ namespace MitaRix.PdksGateway.ViewModels
 
         private void UpdateCounts()
         {
-            TodayTotalPass = RecentPassLogs.Count;
+            int total = 0;
             int students = 0;
             int staff = 0;
             int unsynced = 0;
 
             foreach (var log in RecentPassLogs)
             {
-                if (log.PersonRole == "Öğrenci") students++;
-                else if (log.PersonRole == "Personel" || log.PersonRole == "Öğretmen") staff++;
+                if (log.EventTime.Date == DateTime.Today)
+                {
+                    total++;
+                    if (log.PersonRole == "Öğrenci") students++;
+                    else if (log.PersonRole == "Personel" || log.PersonRole == "Öğretmen") staff++;
+                }
                 if (!log.IsSynced) unsynced++;
             }
 
+            TodayTotalPass = total;
             TodayStudentsPass = students;
             TodayStaffPass = staff;
             UnsyncedLogCount = unsynced;
