@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Windows;
-using MitaRix.PdksGateway;
-using MitaRix.PdksGateway.ViewModels;
 
 namespace MitaRix.PdksGateway
 {
@@ -40,7 +38,7 @@ namespace MitaRix.PdksGateway
                 Directory.CreateDirectory(logDir);
                 string logPath = Path.Combine(logDir, "crash_log.txt");
                 
-                var root = ex.GetBaseException() ?? ex;
+                var root = ex.GetBaseException();
                 string msg = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{source}]\n" +
                              $"Root: {root.GetType().FullName}: {root.Message}\n{ex}\n----------------------------------------\n\n";
                 File.AppendAllText(logPath, msg);

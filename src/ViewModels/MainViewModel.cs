@@ -358,7 +358,7 @@ namespace MitaRix.PdksGateway.ViewModels
                 Direction = direction,
                 EventTime = time,
                 IsAccessGranted = verifyResult?.AccessGranted ?? true,
-                StatusMessage = verifyResult != null ? (verifyResult.AccessGranted ? "Geçiş Onaylandı" : verifyResult.DeniedReason!) : "Çevrimdışı Kaydedildi",
+                StatusMessage = verifyResult != null ? (verifyResult.AccessGranted ? "Geçiş Onaylandı" : verifyResult.DeniedReason) : "Çevrimdışı Kaydedildi",
                 IsSynced = verifyResult != null
             };
 
